@@ -30,7 +30,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 
 		public async override Task<bool> Connect(UsbDevice usb)
 		{
-			return await Connect(usb, BaudRate.Baud187500, DataBits.DataBits8, StopBits.One, Parity.None, FlowControl.XonXoff, currentDtr: false, currentRts: false);
+			return await Connect(usb, BaudRate.B187500, DataBits.Eight, StopBits.One, Parity.None, FlowControl.XonXoff, currentDtr: false, currentRts: false);
 		}
 		
 

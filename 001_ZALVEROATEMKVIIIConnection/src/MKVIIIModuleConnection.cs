@@ -38,7 +38,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		public async override Task<bool> Connect(UsbDevice usb)
 		{
 			// Unlike the board and the signal source, the module uses no flow control.
-			return await Connect(usb, BaudRate.Baud115200, DataBits.DataBits8, StopBits.One, Parity.None, FlowControl.None, currentDtr: false, currentRts: false);
+			return await Connect(usb, BaudRate.B115200, DataBits.Eight, StopBits.One, Parity.None, FlowControl.None, currentDtr: false, currentRts: false);
 		}
 
 		public async Task<RssiResult> TestReceiverRssi(byte f0, byte f1, byte f2, int target)

@@ -36,7 +36,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 
 		public async override Task<bool> Connect(UsbDevice usb)
 		{
-			return await Connect(usb, BaudRate.Baud115200, DataBits.DataBits8, StopBits.One, Parity.None, FlowControl.XonXoff, currentDtr: false, currentRts: false);
+			return await Connect(usb, BaudRate.B115200, DataBits.Eight, StopBits.One, Parity.None, FlowControl.XonXoff, currentDtr: false, currentRts: false);
 		}
 
 		protected override bool VerifyUsbDeviceDescription(string description)

@@ -30,7 +30,7 @@ namespace ZALVERO.ATE.UartConnection
 
         public abstract Task<bool> Connect(string port);
 
-        public async Task<bool> Connect(string port, BaudRate baud, Parity parity, StopBits stopBits, DataBits dataBits, Handshake handshake, int timeout)
+        public async Task<bool> Connect(string port, BaudRate baud, System.IO.Ports.Parity parity, System.IO.Ports.StopBits stopBits, DataBits dataBits, Handshake handshake, int timeout)
         {
             Port.PortName = port;
             Port.BaudRate = (int)baud;
@@ -142,7 +142,7 @@ namespace ZALVERO.ATE.UartConnection
                     {
                         case true:
                             bool detected = await VerifyDeviceConnection();
-                            status = (detected ? ConnectionStatus.OK : ConnectionStatus.Error);
+                            status = (detected ? ConnectionStatus.Connected : ConnectionStatus.IncorrectDevice);
                             break;
 
                         default:

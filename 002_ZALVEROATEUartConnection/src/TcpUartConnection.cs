@@ -46,7 +46,7 @@ namespace ZALVERO.ATE.UartConnection
                     {
                         case true:
                             bool detected = await VerifyDeviceConnection();
-                            status = (detected ? ConnectionStatus.OK : ConnectionStatus.Error);
+                            status = (detected ? ConnectionStatus.Connected : ConnectionStatus.IncorrectDevice);
                             break;
 
                         default:

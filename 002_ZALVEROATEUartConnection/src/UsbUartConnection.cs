@@ -212,7 +212,7 @@ namespace ZALVERO.ATE.UartConnection
             return connected;
         }
         
-        public async Task<bool> Connect(UsbDevice usb, BaudRate baud, DataBits dataBits, StopBits stopBits, Parity parity, FlowControl flow, byte xOn = 0, byte xOff = 0)
+        public async Task<bool> Connect(UsbDevice usb, BaudRate baud, DataBits dataBits, StopBits stopBits, Parity parity, FlowControl flow, byte xOn = 0, byte xOff = 0, bool currentDtr = false, bool currentRts = false)
         {
             TokenSource = new CancellationTokenSource();
             // Stored before opening so Resume can return to this rate after Suspend has switched
@@ -231,6 +231,8 @@ namespace ZALVERO.ATE.UartConnection
                 Ftdi.SetBaudRate((uint)baud);
                 Ftdi.SetFlowControl((ushort)flow, xOn, xOff);
                 Ftdi.SetDataCharacteristics((byte)dataBits, (byte)stopBits, (byte)parity);
+                Ftdi.SetDTR(currentDtr);
+                Ftdi.SetRTS(currentRts);
                 // Drops stale received bytes before the listener starts, so the first DataReceived
                 // holds only fresh data.
                 Ftdi.Purge((int)FT_PURGE.FT_PURGE_RX);
