@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using ZALVERO.ATE.MKVIIIConnection;
+using static ZALVERO.ATE.MKVIIIConnection.MKVIIIConnection;
 using static ZALVERO.ATE.Tests.Device;
 
 namespace ZALVERO.ATE.Tests
@@ -38,6 +40,64 @@ namespace ZALVERO.ATE.Tests
                 Assert.Equal($"SetBaudRate {settings} 0 0;SetDataCharacteristics 8 0 0;SetDTR False;SetRTS False;SetTimeouts 1000 1000", log.Settings(device.Port));
                 connection.Dispose();
             }
+        }
+
+        [Fact]
+        public async Task SendsRadioAndSensorCommands()
+        {
+            using var device = new Device("C\0", "X\0", "P\0", "R\0", "F\0", "L\0", "M\0", "O\0", "S\0", "C\0");
+            using var board = await Board(device);
+
+            Assert.True(await board.RadioOn());
+            Assert.True(await board.RadioOff());
+            Assert.True(await board.EnablePacketSend());
+            Assert.True(await board.SendRadioSettings(10, 20, 30, 5));
+            Assert.True(await board.SaveRadioSettings(1, 2, 3, 4));
+            Assert.True(await board.SensorsOff());
+            Assert.True(await board.EnableModulePacketSend());
+            Assert.True(await board.DisableModulePacketSend());
+            Assert.True(await board.SetupDevice());
+            Assert.False(await board.RadioOff());
+            string[] commands = { "C", "X", "P", "R10,20,30,5", "F1,2,3,4", "L", "M", "O", "S1,0,0,0,0,0,0,0,0,0,7", "X" };
+            Assert.Equal(commands.Select(c => XOn + c + XOff), device.Received);
+        }
+
+        [Fact]
+        public async Task ReadsSensorData()
+        {
+            using var device = new Device("Data12,34,56,78\0", "N\0");
+            using var board = await Board(device);
+
+            var data = await board.SensorsOnData();
+            Assert.Equal(new double[] { 12, 34, 56, 78 }, new[] { data.Channel0, data.Channel1, data.Channel2, data.Channel3 });
+            Assert.Null(await board.SensorsOnData());
+        }
+
+        [Fact]
+        public async Task FindsAndTestsTheRadioModule()
+        {
+            using var device = new Device("A1,2,3F,3F\0", "N1,2,40,40\0");
+            using var module = await UsbTests.Connect<MKVIIIModuleConnection>(device, "Radio Module Interface");
+
+            Assert.Equal("MK8-0001", await module.GetModuleSerial());
+            var passed = await module.TestReceiverRssi(1, 2, 3, 70);
+            Assert.Equal("True Offset: 7, Rssi: 63, Target: 70", passed.HasPassed + " " + passed);
+            var failed = await module.TestReceiverRssi(1, 2, 3, 70);
+            Assert.Equal("False Offset: 6, Rssi: 64, Target: 70", failed.HasPassed + " " + failed);
+            Assert.Equal(XOn + "A1,2,3,70" + XOff, device.Received.ToArray()[0]);
+
+            Attach("MK8-0002,Selmetra USB,1");
+            Assert.Null(await module.GetModuleSerial());
+        }
+
+        [Fact]
+        public async Task SendsASignalTestPacket()
+        {
+            using var device = new Device("T\0");
+            using var source = await UsbTests.Connect<MKVIIISignalSourceConnection>(device, MKVIIISignalSourceConnection.DeviceTypeDescription);
+
+            Assert.True(await source.SignalTestPacketSend());
+            Assert.Equal(new[] { XOn + "T" + XOff }, device.Received);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -56,6 +57,35 @@ namespace ZALVERO.ATE.Tests
             Assert.True(await UsbDeviceDetection.WaitForWmiConnection<MKVIIIBoardConnection>("MK8-0001", 5000));
 
             Assert.False(await UsbDeviceDetection.WaitForWmiConnection<MKVIIIBoardConnection>("MK8-0009", 1500));
+        }
+
+        [Fact]
+        public async Task SendsTextCommands()
+        {
+            using var device = new Device();
+            using var board = await Connect<MKVIIIBoardConnection>(device);
+            var sent = new ConcurrentQueue<string>();
+            var messages = new ConcurrentQueue<string>();
+            board.MessageSent += (s, e) => sent.Enqueue(e.Message);
+            board.MessageReceived += (s, e) => messages.Enqueue(e.Message);
+
+            // A reply split over two reads arrives as one message, one message per terminator.
+            var request = board.MessageRequest("ping");
+            await Device.Until(() => device.Received.Count > 0);
+            device.Send("po");
+            await Task.Delay(300);
+            device.Send("ng\0two\0thr");
+            Assert.Equal("pong", await request);
+            Assert.Equal(new[] { "ping" }, sent);
+            await Device.Until(() => messages.Count == 2);
+
+            await Assert.ThrowsAsync<TimeoutException>(() => board.MessageRequest("ping", 300));
+            device.Send("ee\0");
+            await Device.Until(() => messages.Count == 3);
+            Assert.Equal(new[] { "pong", "two", "three" }, messages);
+
+            board.Disconnect();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => board.MessageRequest("ping"));
         }
 
         [Fact]

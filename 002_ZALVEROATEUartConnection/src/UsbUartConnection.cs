@@ -322,6 +322,16 @@ namespace ZALVERO.ATE.UartConnection
                         // The array may be empty if the driver delivered fewer bytes than it
                         // reported, even none.
                         DataReceived?.Invoke(this, new UartDataEventArgs(data));
+
+                        // Each message ends with ResponseMessageTerminator; what follows the last
+                        // one waits in ReceiveBuffer for the next read.
+                        ReceiveBuffer += Encoding.UTF8.GetString(data);
+                        int end;
+                        while ((end = ReceiveBuffer.IndexOf(ResponseMessageTerminator, StringComparison.Ordinal)) >= 0)
+                        {
+                            NewDataReceived(ReceiveBuffer.Substring(0, end));
+                            ReceiveBuffer = ReceiveBuffer.Substring(end + ResponseMessageTerminator.Length);
+                        }
                     }
                 }
 
