@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -97,7 +98,9 @@ namespace ZALVERO.ATE.Tests
             Assert.Equal("OK\r\n", await meter.MessageRequest("MEAS?"));
             Assert.Equal(new byte[] { 1, 2 }, await meter.DataRequest(new byte[] { 9 }));
             await Device.Until(() => events.Count == 6);
-            Assert.Equal(new[] { "message sent MEAS?", "data received OK\r\n", "message received OK\r\n", "data sent \x09", "data received \x01\x02", "message received \x01\x02" }, events);
+            // A reply can arrive before the sent event is raised.
+            string[] expected = { "message sent MEAS?", "data received OK\r\n", "message received OK\r\n", "data sent \x09", "data received \x01\x02", "message received \x01\x02" };
+            Assert.Equal(expected.Order(), events.Order());
             Assert.Equal(new[] { "MEAS?", "\x09" }, device.Received);
 
             Assert.Equal(ConnectionStatus.Connected, await meter.CheckConnection("127.0.0.1", device.Port));

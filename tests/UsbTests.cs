@@ -119,7 +119,7 @@ namespace ZALVERO.ATE.Tests
 
             // Every pin but bit 1 is an output and goes low; bit 1 stays high.
             Assert.True(board.Suspend());
-            await Task.Delay(200);
+            await Device.Until(() => board.GetPins() == 0x02);
             Assert.Equal((byte)0x02, board.GetPins());
             Assert.True(board.Resume());
             Assert.EndsWith("SetBaudRate 9600;SetBaudRate 187500", log.Settings(device.Port));
