@@ -58,6 +58,16 @@ namespace ZALVERO.ATE.Tests
 
         public void Send(string data) => Stream.Write(Encoding.Latin1.GetBytes(data));
 
+        /// <summary>
+        /// Hangs up: with reset, at once and with no goodbye, so that every later write to it fails.
+        /// </summary>
+        public void HangUp(bool reset)
+        {
+            if (reset)
+                Stream.Socket.LingerState = new LingerOption(true, 0);
+            Stream.Close();
+        }
+
         public void Dispose() => Listener.Stop();
 
         /// <summary>

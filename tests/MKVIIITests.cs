@@ -142,15 +142,34 @@ namespace ZALVERO.ATE.Tests
         [Fact]
         public async Task ReadsAndWritesEepromDataBlocks()
         {
-            using var device = new Device("A\x01\x02X", "A", "A", "AOK", "AP", "A\x05X");
+            using var device = new Device("A\x01\x02X", "A", "A", "A", "AOK", "AP", "A\x05X", "N");
             using var board = await Board(device);
 
             Assert.Equal("A\x01\x02X", Text(await board.ReadDataBlock(1, 0x1234, 16)));
-            Assert.True(await board.WriteData(1, 0x10, 2));
+            Assert.True(await board.WriteData(1, 0x10, 2, new byte[] { 5, 6 }));
             Assert.Equal("AOK", Text(await board.WriteDataBlock(0, 0x20, 3, new byte[] { 7, 8, 9 })));
             Assert.Equal("AP", Text(await board.WritePageToBuffer(new byte[] { 4 })));
             Assert.Equal("A\x05X", Text(await board.TestChecksum()));
-            Assert.Equal(new[] { Frame('R', 1, 0x34, 0x12, 16, 0), Frame('W', 1, 0x10, 0, 2, 0), Frame('W', 0, 0x20, 0, 3, 0), "\x07\x08\x09", "\x04", Frame('C') }, device.Received);
+            // A refused header sends no data.
+            Assert.False(await board.WriteData(1, 0x10, 2, new byte[] { 5, 6 }));
+            Assert.Equal(new[] { Frame('R', 1, 0x34, 0x12, 16, 0), Frame('W', 1, 0x10, 0, 2, 0), "\x05\x06", Frame('W', 0, 0x20, 0, 3, 0), "\x07\x08\x09", "\x04", Frame('C'), Frame('W', 1, 0x10, 0, 2, 0) }, device.Received);
+        }
+
+        [Fact]
+        public async Task GivesNoResultWhenARequestCantBeSent()
+        {
+            using var device = new Device();
+            using var board = await Board(device);
+            device.HangUp(true);
+
+            Assert.Null(await board.GetRawCurrentValues());
+            Assert.Null(await board.GetCurrentValues());
+            Assert.Equal("", await board.GetFirmwareVersion());
+            Assert.False(await board.SetPT100Gain(new byte[] { 1 }));
+            Assert.Null(await board.ReadDataBlock());
+            Assert.False(await board.WriteData(data: new byte[] { 1 }));
+            Assert.Null(await board.WriteDataBlock(data: new byte[] { 1 }));
+            Assert.Null(await board.TestChecksum());
         }
     }
 }

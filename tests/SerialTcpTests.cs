@@ -77,16 +77,25 @@ namespace ZALVERO.ATE.Tests
             meter.Disconnect();
             Assert.False(meter.IsConnected);
             // A pseudo-terminal drops the parity flag, and SerialPort then refuses to open it
-            // again: Verify gets a new one.
+            // again: the meter connects again to a new one, and so does Verify.
             using var other = OpenPty(out string otherPort);
-            Assert.Equal(ConnectionStatus.Connected, await Connection.Verify<SerialMeter>(otherPort));
+            Assert.True(await meter.Connect(otherPort));
+            Assert.True(await meter.Send("MEAS?\n"));
+            read = await Task.Run(() => other.Read(buffer)).WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal("MEAS?\n", Encoding.UTF8.GetString(buffer, 0, read));
+            other.Write(Encoding.UTF8.GetBytes("2.5\n"));
+            await Device.Until(() => received.Count > 1);
+            Assert.Equal(new[] { "1.5\n", "2.5\n" }, received);
+            meter.Disconnect();
+            using var third = OpenPty(out string thirdPort);
+            Assert.Equal(ConnectionStatus.Connected, await Connection.Verify<SerialMeter>(thirdPort));
             Assert.NotNull(Connection.ListSerialDevices<SerialMeter>());
         }
 
         [Fact]
         public async Task TalksToATcpDevice()
         {
-            using var device = new Device("OK\r\n", "\x01\x02");
+            using var device = new Device("OK\r\n", "\x01\x02", "BYE\r\n");
             using var meter = new TcpMeter();
             var events = new ConcurrentQueue<string>();
             meter.MessageSent += (s, e) => events.Enqueue("message sent " + e.Message);
@@ -117,6 +126,13 @@ namespace ZALVERO.ATE.Tests
             int free = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Assert.False(await meter.Connect("127.0.0.1", free));
+
+            // The device hangs up once a request shows that it serves this connection.
+            Assert.True(await meter.Connect("127.0.0.1", device.Port));
+            Assert.Equal("BYE\r\n", await meter.MessageRequest("QUIT"));
+            device.HangUp(false);
+            await Device.Until(() => !meter.IsConnected);
+            Assert.False(meter.IsConnected);
         }
     }
 }

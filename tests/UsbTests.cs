@@ -108,6 +108,10 @@ namespace ZALVERO.ATE.Tests
             Assert.Equal(ConnectionStatus.Connected, await Connection.Verify<MKVIIIBoardConnection>("MK8-0001"));
             Assert.Equal(ConnectionStatus.Disconnected, await Connection.Verify<MKVIIIBoardConnection>("MK8-0002"));
             Assert.Equal(ConnectionStatus.Unknown, await Connection.Verify<MKVIIIBoardConnection>(" "));
+
+            // The open device is not the one asked for.
+            using var board = await Connect<MKVIIIBoardConnection>(device);
+            Assert.Equal(ConnectionStatus.IncorrectDevice, await board.CheckConnection("MK8-0002"));
         }
 
         [Fact]

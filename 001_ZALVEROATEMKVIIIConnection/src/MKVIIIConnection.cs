@@ -110,7 +110,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 			Purge();
 			var result = await Request((byte)'e');
 			// A good reply starts with 'A' and ends with 'X'.
-			if(result[0] == 'A' && result[result.Length - 1] == 'X')
+			if(result != null && result[0] == 'A' && result[result.Length - 1] == 'X')
             {
 				
 				return result.ToList();
@@ -122,7 +122,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		{
 			Purge();
 			var result = await Request((byte)'C');
-			if (result[0] == 'A' && result[result.Length - 1] == 'X')
+			if (result != null && result[0] == 'A' && result[result.Length - 1] == 'X')
 			{
 				List<int> currentValues = new List<int>();
 				// result[1] is the index of the last data byte. For example, 5 gives i = 2 and 4,
@@ -181,7 +181,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 			Purge();
 			byte[] result = await Request((byte)'c', timeout: 8000, parms: args);
 
-			if(result[0] == 'A')
+			if(result != null && result[0] == 'A')
             {
 				return true;
             }
@@ -215,6 +215,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 			// Address and length each go out as two little-endian bytes, and bits above 16 are
 			// dropped. For example, 0x1234 is sent as 0x34, 0x12.
 			var result = await Request(0x52, parms: new byte[] { eeprom, (byte)(startAddress & 0xFF), (byte)((startAddress & 0xFF00) >> 8), (byte)(length & 0xFF), (byte)((length & 0xFF00) >> 8) });
+			if (result == null) { return null; }
 			var temp = new byte[result.Length];
 			// The caller gets its own array, not the one DataRequest returned.
 			for (int i = 0; i < result.Length; ++i) { temp[i] = result[i]; }
@@ -225,7 +226,9 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		{
 			Purge();
 			var result = await Request(0x57, timeout: 8000, parms: new byte[] { eeprom, (byte)(startAddress & 0xFF), (byte)((startAddress & 0xFF00) >> 8), (byte)(length & 0xFF), (byte)((length & 0xFF00) >> 8) });
-			return true;
+			// Once the header is acknowledged, the data follows it raw, as in WriteDataBlock.
+			if (data != null && result != null && result[0] == 'A') { result = await WritePageToBuffer(data); }
+			return result != null && result[0] == 'A';
 		}
 
 		public async Task<byte[]> WriteDataBlock(byte eeprom = 0, int startAddress = 0, int length = 0, byte[] data = null)
@@ -235,6 +238,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 			var result = await Request(0x57, timeout: 8000, parms: new byte[] { eeprom, (byte)(startAddress & 0xFF), (byte)((startAddress & 0xFF00) >> 8), (byte)(length & 0xFF), (byte)((length & 0xFF00) >> 8) });
 			// The page goes out raw, with no command byte, checksum or 'X'.
 			var temp = await WritePageToBuffer(data);
+			if (temp == null) { return null; }
 			var temp2 = new byte[temp.Length];
 			for (int i = 0; i < temp.Length; ++i) { temp2[i] = temp[i]; }
 			return temp2;
@@ -244,6 +248,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
         {
 			Purge();
 			byte[] result = await WriteToBuffer(data, 10000);
+			if (result == null) { return null; }
 			var temp = new byte[result.Length];
 			for (int i = 0; i < result.Length; ++i) { temp[i] = result[i]; }
 			return temp;
@@ -252,6 +257,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		public async Task<byte[]> TestChecksum()
         {
 			var result = await Request(0x43);
+			if (result == null) { return null; }
 			var temp = new byte[result.Length];
 			for (int i = 0; i < result.Length; ++i) { temp[i] = result[i]; }
 			return temp;
@@ -306,7 +312,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		/// </summary>
 		private string CheckMk8Result(byte[] data)
 		{
-			if (data[0] == 'A' && data[data.Length - 1] == 'X')
+			if (data != null && data[0] == 'A' && data[data.Length - 1] == 'X')
 			{
 				int checksum = data[data.Length - 3] << 8;
 				byte lowByte = data[data.Length - 2];
@@ -318,18 +324,17 @@ namespace ZALVERO.ATE.MKVIIIConnection
 
 				if(datasum == (checksum + lowByte))
                 {
-					// After the leading 'A' is trimmed, this keeps bytes 1 to Length-5, which are
-					// the bytes that were summed.
-					return Encoding.ASCII.GetString(data).TrimStart('A').Remove(data.Length - 5); ;
+					// This keeps bytes 1 to Length-5, which are the bytes that were summed.
+					return Encoding.ASCII.GetString(data, 1, data.Length - 5);
 				}
 				
 			}
-			else if (data.Length == 1 && data[0] == 'A')
+			else if (data?.Length == 1 && data[0] == 'A')
 			{
 				return "A";
 			}
 			
-			// A bad frame or checksum gives an empty string.
+			// No reply, a bad frame or a bad checksum gives an empty string.
 			return "";
 		}
 	}

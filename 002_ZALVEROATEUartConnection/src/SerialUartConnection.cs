@@ -43,6 +43,8 @@ namespace ZALVERO.ATE.UartConnection
             // Open throws if the port does not exist or is in use, and the exception reaches the
             // caller.
             Port.Open();
+            // Disconnect cancels the token, so each connection gets a new one.
+            CancellationSource = new CancellationTokenSource();
 
             await Task.Delay(100);
 
@@ -94,16 +96,19 @@ namespace ZALVERO.ATE.UartConnection
         {
             Stream clientStream = Port.BaseStream;
             byte[] buffer = new byte[Port.ReadBufferSize];
+            // The token of the Connect that started this loop, not of a later one.
+            CancellationToken token = CancellationSource.Token;
 
-            while (IsConnected && !CancellationSource.IsCancellationRequested)
+            while (IsConnected && !token.IsCancellationRequested)
             {
-                // IOExceptions are ignored and other errors are traced. The loop keeps reading
-                // while the port is open and not cancelled.
+                // An IOException while not cancelled means the link is lost, and ends the
+                // connection; other errors are traced. The loop keeps reading while the port is
+                // open and not cancelled.
                 try
                 {
                     // Each read raises one event, so one reply may arrive split over several
                     // events, or several replies may arrive in one.
-                    int bytesRead = await clientStream.ReadAsync(buffer, 0, buffer.Length, CancellationSource.Token);
+                    int bytesRead = await clientStream.ReadAsync(buffer, 0, buffer.Length, token);
                     switch (bytesRead)
                     {
                         case int n when (n > 0):
@@ -112,15 +117,19 @@ namespace ZALVERO.ATE.UartConnection
                             string response = Encoding.UTF8.GetString(buffer.Take(bytesRead).ToArray());
                             // Handlers run on a pool thread, but the loop waits for them before
                             // reading again.
-                            await Task.Run(() => DataAvailable(response), CancellationSource.Token);
+                            await Task.Run(() => DataAvailable(response), token);
                             break;
                         default:
-                            await Task.Delay(100, CancellationSource.Token);
+                            await Task.Delay(100, token);
                             break;
                     }
                 }
                 catch (System.IO.IOException)
                 {
+                    if (!token.IsCancellationRequested)
+                    {
+                        Disconnect();
+                    }
                 }
                 catch (Exception e)
                 {

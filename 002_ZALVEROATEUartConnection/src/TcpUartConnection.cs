@@ -102,6 +102,8 @@ namespace ZALVERO.ATE.UartConnection
             // If the client is already connected, it is left as is and this returns false.
             if (Client == null || !Client.Connected)
             {
+                // A client that dropped or failed to connect is released first.
+                Disconnect();
                 // A new client and token source are created for each connection because Disconnect
                 // disposes both.
                 Client = new TcpClient();
@@ -159,7 +161,8 @@ namespace ZALVERO.ATE.UartConnection
 
         public void Disconnect()
         {
-            if (Client != null && Client.Connected)
+            // A connection that has already dropped is released too.
+            if (Client != null)
             {
                 // Cancel before Close so the pending read ends through the token.
                 CancellationSource.Cancel();
@@ -176,23 +179,24 @@ namespace ZALVERO.ATE.UartConnection
             NetworkStream clientStream = Client.GetStream();
             byte[] buffer = new byte[Client.ReceiveBufferSize];
 
-            // Disconnect sets CancellationSource to null, so this loop depends on the token ending
-            // the read first.
-            while (IsConnected && !CancellationSource.IsCancellationRequested)
+            // Disconnect sets CancellationSource to null, so the loop keeps the token of its own
+            // connection.
+            CancellationToken token = CancellationSource.Token;
+            while (IsConnected && !token.IsCancellationRequested)
             {
-                // A read of 0 bytes means the peer closed. The loop then waits 100 ms and rechecks
-                // Connected.
-                int bytesRead = await clientStream.ReadAsync(buffer, 0, buffer.Length, CancellationSource.Token);
+                // A read of 0 bytes means the peer closed, and ends the connection.
+                int bytesRead = await clientStream.ReadAsync(buffer, 0, buffer.Length, token);
                 switch (bytesRead)
                 {
                     case int n when (n > 0):
                         byte[] response = buffer.Take(bytesRead).ToArray();
-                        await Task.Run(() => DataAvailable(response), CancellationSource.Token);
+                        await Task.Run(() => DataAvailable(response), token);
                         break;
                     default:
+                        Disconnect();
                         // The delay throws OperationCanceledException on cancel, which ends the
                         // loop.
-                        await Task.Delay(100, CancellationSource.Token);
+                        await Task.Delay(100, token);
                         break;
                 }
             }

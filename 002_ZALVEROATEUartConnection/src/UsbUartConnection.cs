@@ -198,7 +198,9 @@ namespace ZALVERO.ATE.UartConnection
             {
                 if (IsConnected)
                 {
-                    var context = await VerifyDeviceConnection();
+                    // A device other than the one asked for is open.
+                    Ftdi.GetSerialNumber(out string openSerial);
+                    var context = openSerial == serial && await VerifyDeviceConnection();
                     connected = context 
                         ? ConnectionStatus.Connected 
                         : ConnectionStatus.IncorrectDevice;
@@ -309,13 +311,14 @@ namespace ZALVERO.ATE.UartConnection
         /// <returns></returns>
         private async Task ListenAsync()
         {
-            // Cancellation is checked only here. A stop can therefore take up to one read plus a
-            // 100 ms delay.
-            while (!TokenSource.Token.IsCancellationRequested)
+            // Cancellation is checked only here, on the token of the Connect that started this loop,
+            // not of a later one. A stop can therefore take up to one read plus a 100 ms delay.
+            CancellationToken token = TokenSource.Token;
+            while (!token.IsCancellationRequested)
             {
                 if (ListenEnabled)
                 {
-                    var data = await ReadAsync(TokenSource.Token);
+                    var data = await ReadAsync(token);
 
                     if (data != null)
                     {

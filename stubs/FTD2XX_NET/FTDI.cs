@@ -303,6 +303,14 @@ namespace FTD2XX_NET
             return rc;
         }
 
+        public FT_STATUS GetSerialNumber(out string serial)
+        {
+            string opened = "";
+            FT_STATUS rc = Do(s => opened = Opened.SerialNumber);
+            serial = opened;
+            return rc;
+        }
+
         public FT_STATUS GetDeviceType(ref FT_DEVICE type)
         {
             FT_STATUS rc = Do(s => { });
