@@ -74,6 +74,7 @@ namespace ZALVERO.ATE.Tests
             Assert.Equal(new[] { "1.5\n" }, received);
 
             Assert.Equal(ConnectionStatus.Connected, await meter.CheckConnection(port));
+            Assert.Equal(ConnectionStatus.IncorrectDevice, await meter.CheckConnection("/dev/ttyS9"));
             meter.Disconnect();
             Assert.False(meter.IsConnected);
             // A pseudo-terminal drops the parity flag, and SerialPort then refuses to open it

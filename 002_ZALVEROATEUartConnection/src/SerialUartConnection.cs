@@ -150,7 +150,8 @@ namespace ZALVERO.ATE.UartConnection
                     switch (IsConnected)
                     {
                         case true:
-                            bool detected = await VerifyDeviceConnection();
+                            // A port other than the one asked for is open.
+                            bool detected = Port.PortName == serial && await VerifyDeviceConnection();
                             status = (detected ? ConnectionStatus.Connected : ConnectionStatus.IncorrectDevice);
                             break;
 
