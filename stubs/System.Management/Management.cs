@@ -1,4 +1,4 @@
-// Stand-in for Windows' WMI (System.Management), with only what DeviceDetectionExt.cs calls. The
+// Stand-in for Windows' WMI (System.Management), with only what UsbDeviceDetection.cs calls. The
 // Win32_USBControllerDevice instances are the entries of the environment variable FTD2XX_DEVICES
 // (see stubs/FTD2XX_NET): once started, a watcher reads them every WithinInterval and raises
 // EventArrived for each entry that was not there at the last look.
