@@ -77,7 +77,7 @@ namespace ZALVERO.ATE.UartConnection
                             if (serverAddress.Length > 0)
                             {
                                 // Only the first resolved address is tried.
-                                if (await Connect(new IPEndPoint(serverAddress[0], port)) == true)
+                                if (await Connect(new IPEndPoint(serverAddress[0], port)))
                                 {
                                     return true;
                                 }
@@ -115,7 +115,7 @@ namespace ZALVERO.ATE.UartConnection
                 // the next line.
                 await connectTask;
 
-                if (connectTask.IsCompleted == true)
+                if (connectTask.IsCompleted)
                 {
                     // Not awaited. The read loop runs in the background, and its exceptions never
                     // reach the caller.

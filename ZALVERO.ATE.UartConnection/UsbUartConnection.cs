@@ -124,7 +124,7 @@ namespace ZALVERO.ATE.UartConnection
         public async Task<IEnumerable<UsbDevice>> ListDevices()
         {
             // Driver calls block, so enumeration runs on the thread pool.
-            var finale = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 uint count = 0;
                 List<UsbDevice> list = new List<UsbDevice>();
@@ -168,8 +168,6 @@ namespace ZALVERO.ATE.UartConnection
 
                 return list;
             });
-            
-            return finale;
         }
 
         /// <summary>
@@ -193,25 +191,25 @@ namespace ZALVERO.ATE.UartConnection
         /// <returns>True if this SN is connected</returns>
         public async Task<ConnectionStatus> CheckConnection(string serial)
         {
-            var connected = ConnectionStatus.Unknown;
+            var status = ConnectionStatus.Unknown;
             if (!string.IsNullOrWhiteSpace(serial))
             {
                 if (IsConnected)
                 {
                     // A device other than the one asked for is open.
                     Ftdi.GetSerialNumber(out string openSerial);
-                    var context = openSerial == serial && await VerifyDeviceConnection();
-                    connected = context 
+                    var detected = openSerial == serial && await VerifyDeviceConnection();
+                    status = detected 
                         ? ConnectionStatus.Connected 
                         : ConnectionStatus.IncorrectDevice;
                 }
                 else
                 {
-                    connected = ConnectionStatus.Disconnected;
+                    status = ConnectionStatus.Disconnected;
                 }
             }
 
-            return connected;
+            return status;
         }
         
         public async Task<bool> Connect(UsbDevice usb, BaudRate baud, DataBits dataBits, StopBits stopBits, Parity parity, FlowControl flow, byte xOn = 0, byte xOff = 0, bool currentDtr = false, bool currentRts = false)
@@ -246,7 +244,7 @@ namespace ZALVERO.ATE.UartConnection
                 
                 // The listen loop is started but not awaited. It runs until Disconnect or Dispose
                 // cancels TokenSource.
-                var wait = ListenAsync();
+                _ = ListenAsync();
                 return true;
             }
 
@@ -262,11 +260,11 @@ namespace ZALVERO.ATE.UartConnection
         {
             // 1 purges the receive buffer and 2 the transmit buffer. Transmit is purged only if
             // the receive purge succeeded.
-            FT_STATUS ret = Ftdi.Purge(1);
+            FT_STATUS ret = Ftdi.Purge((int)FT_PURGE.FT_PURGE_RX);
             if (ret == FT_STATUS.FT_OK)
                 ret = Ftdi.Purge(2);
 
-            return (ret == FT_STATUS.FT_OK) ? true : false;
+            return ret == FT_STATUS.FT_OK;
         }
 
         public bool Suspend(byte mask = 0xFD)
@@ -276,7 +274,7 @@ namespace ZALVERO.ATE.UartConnection
             ListenEnabled = false;
             // Mode 1 is asynchronous bit-bang, and mask bits set to 1 make those pins outputs.
             // With the default 0xFD, every pin except bit 1 is an output.
-            if (SetBaudRate(9600) && SetBitMode(mask, 1))
+            if (SetBaudRate((uint)BaudRate.B9600) && SetBitMode(mask, 1))
             {
                 // In bit-bang mode a written byte sets the output pins. A single zero byte drives
                 // them all low.
@@ -350,7 +348,7 @@ namespace ZALVERO.ATE.UartConnection
         /// <returns>The bytes read from serial port.</returns>
         private async Task<byte[]> ReadAsync(CancellationToken token)
         {
-            var finale = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 uint available = 0;
                 uint output = 0;
@@ -367,8 +365,6 @@ namespace ZALVERO.ATE.UartConnection
 
                 return null;
             }, token);
-
-            return finale;
         }
 
         /// <summary>
@@ -379,13 +375,13 @@ namespace ZALVERO.ATE.UartConnection
         {
             // MessageSent is raised only when every encoded byte was written, and it carries the
             // original string.
-            var finale = await Send(Encoding.UTF8.GetBytes(data));
-            if (finale && MessageSent != null)
+            var sent = await Send(Encoding.UTF8.GetBytes(data));
+            if (sent && MessageSent != null)
             {
                 MessageSent.Invoke(this, new UartMessageEventArgs(data));
             }
 
-            return finale;
+            return sent;
         }
 
         /// <summary>
@@ -394,7 +390,7 @@ namespace ZALVERO.ATE.UartConnection
         /// </summary>
         public async Task<bool> Send(byte[] data)
         {
-            var finale = Task.Run(() =>
+            return await Task.Run(() =>
             {
                 uint transferred = 0;
                 if (Ftdi.Write(data, data.Length, ref transferred) == FT_STATUS.FT_OK &&
@@ -405,10 +401,6 @@ namespace ZALVERO.ATE.UartConnection
 
                 return false;
             });
-            await finale;
-
-            return (finale.IsCompleted && finale.Result) ? true :  false;
-
         }
 
         private void NewDataReceived(string data)
@@ -419,7 +411,7 @@ namespace ZALVERO.ATE.UartConnection
 
         public async Task<byte[]> ReadFtdiUserArea()
         {
-            var data = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 uint result = 0, output = 0;
                 // All 128 bytes are always returned; bytes the driver did not fill stay zero.
@@ -431,8 +423,6 @@ namespace ZALVERO.ATE.UartConnection
 
                 return buffer;
             });
-
-            return data;
         }
 
         public void Disconnect()
@@ -732,7 +722,7 @@ namespace ZALVERO.ATE.UartConnection
             // Do not change this code. Put cleanup code in Dispose(bool disposing) above.
             Dispose(true);
         }
-    }        
 
-    #endregion
+        #endregion
+    }
 }
