@@ -20,12 +20,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		};
 		public static async Task<bool> WaitForConnection(CancellationToken token)
 		{
-			var result = await UsbDeviceDetection.WaitForConnection<MKVIIIBoardConnection>("", token, true, DeviceDescriptions, 6000, 500);
-			if (result == true)
-			{
-				return true;
-			}
-			return false;
+			return await UsbDeviceDetection.WaitForConnection<MKVIIIBoardConnection>("", token, true, DeviceDescriptions, 6000, 500);
 		}
 
 		public async override Task<bool> Connect(UsbDevice usb)

@@ -16,7 +16,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		public const char XOff = (char)0x13;
 
 		public MKVIIIConnection()
-			: base(new string(new char[] { (char)0 }))
+			: base("\0")
 		{
         }
 
@@ -171,9 +171,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		public async Task<byte[]> GetPT100Gain()
 		{
 			Purge();
-			byte[] result = await Request((byte)'d');
-
-			return result;
+			return await Request((byte)'d');
 		}
 
 		public async Task<bool> SetPT100Gain(byte[] args)
@@ -216,10 +214,10 @@ namespace ZALVERO.ATE.MKVIIIConnection
 			// dropped. For example, 0x1234 is sent as 0x34, 0x12.
 			var result = await Request(0x52, parms: new byte[] { eeprom, (byte)(startAddress & 0xFF), (byte)((startAddress & 0xFF00) >> 8), (byte)(length & 0xFF), (byte)((length & 0xFF00) >> 8) });
 			if (result == null) { return null; }
-			var temp = new byte[result.Length];
+			var copy = new byte[result.Length];
 			// The caller gets its own array, not the one DataRequest returned.
-			for (int i = 0; i < result.Length; ++i) { temp[i] = result[i]; }
-			return temp;
+			for (int i = 0; i < result.Length; ++i) { copy[i] = result[i]; }
+			return copy;
 		}
 
 		public async Task<bool> WriteData(byte eeprom = 0, int startAddress = 0, int length = 0, byte[] data = null)
@@ -237,11 +235,11 @@ namespace ZALVERO.ATE.MKVIIIConnection
 			// The write header must go out before the page data that follows it.
 			var result = await Request(0x57, timeout: 8000, parms: new byte[] { eeprom, (byte)(startAddress & 0xFF), (byte)((startAddress & 0xFF00) >> 8), (byte)(length & 0xFF), (byte)((length & 0xFF00) >> 8) });
 			// The page goes out raw, with no command byte, checksum or 'X'.
-			var temp = await WritePageToBuffer(data);
-			if (temp == null) { return null; }
-			var temp2 = new byte[temp.Length];
-			for (int i = 0; i < temp.Length; ++i) { temp2[i] = temp[i]; }
-			return temp2;
+			var reply = await WritePageToBuffer(data);
+			if (reply == null) { return null; }
+			var copy = new byte[reply.Length];
+			for (int i = 0; i < reply.Length; ++i) { copy[i] = reply[i]; }
+			return copy;
 		}
 
 		public async Task<byte[]> WritePageToBuffer(byte[] data)
@@ -249,24 +247,23 @@ namespace ZALVERO.ATE.MKVIIIConnection
 			Purge();
 			byte[] result = await WriteToBuffer(data, 10000);
 			if (result == null) { return null; }
-			var temp = new byte[result.Length];
-			for (int i = 0; i < result.Length; ++i) { temp[i] = result[i]; }
-			return temp;
+			var copy = new byte[result.Length];
+			for (int i = 0; i < result.Length; ++i) { copy[i] = result[i]; }
+			return copy;
         }
 
 		public async Task<byte[]> TestChecksum()
         {
 			var result = await Request(0x43);
 			if (result == null) { return null; }
-			var temp = new byte[result.Length];
-			for (int i = 0; i < result.Length; ++i) { temp[i] = result[i]; }
-			return temp;
+			var copy = new byte[result.Length];
+			for (int i = 0; i < result.Length; ++i) { copy[i] = result[i]; }
+			return copy;
         }
 
 		protected async Task<string> Request(string command, int timeout = 20000)
         {
-			// These are the same characters as XOn and XOff.
-			return await this.MessageRequest("\u0011" + command + "\u0013", timeout);
+			return await this.MessageRequest(XOn + command + XOff, timeout);
         }
 
 		protected async Task<byte[]> Request(byte command, int messageLength = 32, int timeout = 20000, byte[] parms = null)
@@ -277,7 +274,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 
 			if (parms != null)
             {
-				for(int i = 1; i <= parms.Count() && i < message.Length; i++)
+				for(int i = 1; i <= parms.Length && i < message.Length; i++)
                 {
 					message[i] = parms[i - 1];
                 }
@@ -301,8 +298,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 
 		protected async Task<byte[]> WriteToBuffer(byte[] message, int timeout = 20000)
         {
-			byte[] result = await this.DataRequest(message, timeout);
-			return result;
+			return await this.DataRequest(message, timeout);
 		}
 
 		/// <summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -27,7 +26,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		{
 			var response = await ListDevices();
 			// This takes the first listed device, so it gives null when none is listed.
-			var device = (response as List<UsbDevice>).FirstOrDefault();
+			var device = response.FirstOrDefault();
 			if (device != null)
 			{
 				return device.SerialNumber;

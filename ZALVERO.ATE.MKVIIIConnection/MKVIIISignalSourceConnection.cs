@@ -19,12 +19,7 @@ namespace ZALVERO.ATE.MKVIIIConnection
 		public static async Task<bool> WaitForConnection(CancellationToken token)
 		{
 			// Only devices whose description matches DeviceTypeDescription are waited for.
-			var result = await UsbDeviceDetection.WaitForConnection<MKVIIISignalSourceConnection>("", token, true, new[] { DeviceTypeDescription }, 6000, 500);
-			if (result == true)
-			{
-				return true;
-			}
-			return false;
+			return await UsbDeviceDetection.WaitForConnection<MKVIIISignalSourceConnection>("", token, true, new[] { DeviceTypeDescription }, 6000, 500);
 		}
 
 		public async Task<bool> SignalTestPacketSend()
